@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using ScanningRemote.Lib;
+using ScanningRemote.Model;
+using static ScanningRemote.Lib.LumidigmScannerHelper;
+using System.Drawing;
+using System.IO;
+using System.Drawing.Imaging;
+using System.ServiceProcess;
+
+namespace ScanningRemote.Controllers
+{
+    [Route("[controller]")]
+    [ApiController]
+    public class ScannerController : ControllerBase
+    {
+        private const int Id = 1;
+
+        private static Dictionary<int, LoaclResponseResult> dictionary = new Dictionary<int, LoaclResponseResult>();
+
+        [HttpPost("{id}")]
+        public ActionResult<LoaclResponseResult> GetScanner()
+        {
+            var dude = dictionary[Id];
+
+            return Ok(dude);
+        }
+
+        [HttpGet("Test")]
+        public ActionResult<LoaclResponseResult> TestScanner()
+        {
+            return Ok("true 1.0.3.0");
+        }
+
+        [HttpPost("Left")]
+        public ActionResult<LoaclResponseScan> LeftThumb()
+        {
+            try
+            {
+                var result = new LoaclResponseScan();
+                result.Id = Id;
+
+                byte[] wsqImage;
+                var lumidigmScannerHelper = this.GetDevice();
+
+                lumidigmScannerHelper.GetImageFromFingerPrintScanner(out wsqImage, out var bitmapImage, new Size(DesiredWidth, DesiredHeight));
+
+                using (MemoryStream mStream = new MemoryStream())
+                {
+                    bitmapImage.Save(mStream, ImageFormat.Bmp);
+                    result.ThumbJpegImage = mStream.ToArray();
+                }
+
+                if (!dictionary.ContainsKey(result.Id))
+                {
+                    dictionary.Add(result.Id, new LoaclResponseResult());
+                }
+
+                dictionary[result.Id].LeftThumbWsqImage = Convert.ToBase64String(wsqImage);
+                dictionary[result.Id].SupremaDeviceModel = lumidigmScannerHelper.DeviceModel;
+                dictionary[result.Id].SupremaDeviceSerial = lumidigmScannerHelper.DeviceSerial;
+                dictionary[result.Id].SupremaSdkVersion = lumidigmScannerHelper.SdkVersion;
+
+                return Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return BadRequest();
+            }
+        }
+
+        [HttpPost("Right")]
+        public ActionResult<LoaclResponseScan> RightThumb()
+        {
+            try
+            {
+                var result = new LoaclResponseScan();
+                result.Id = Id;
+                byte[] wsqImage;
+                var lumidigmScannerHelper = this.GetDevice();
+
+                if (!lumidigmScannerHelper.DeviceEnabled)
+                {
+                    return BadRequest();
+                }
+
+                lumidigmScannerHelper.GetImageFromFingerPrintScanner(out wsqImage, out var bitmapImage, new Size(DesiredWidth, DesiredHeight));
+
+                using (MemoryStream mStream = new MemoryStream())
+                {
+                    bitmapImage.Save(mStream, ImageFormat.Bmp);
+                    result.ThumbJpegImage = mStream.ToArray();
+                }
+
+                if (!dictionary.ContainsKey(result.Id))
+                {
+                    dictionary.Add(result.Id, new LoaclResponseResult());
+                }
+
+                dictionary[result.Id].RightThumbWsqImage = Convert.ToBase64String(wsqImage);
+                dictionary[result.Id].SupremaDeviceModel = lumidigmScannerHelper.DeviceModel;
+                dictionary[result.Id].SupremaDeviceSerial = lumidigmScannerHelper.DeviceSerial;
+                dictionary[result.Id].SupremaSdkVersion = lumidigmScannerHelper.SdkVersion;
+
+                return Ok(result);
+            }
+            catch (Exception ex)
+            {
+                return BadRequest();
+            }
+        }
+
+        [HttpGet("Recycle")]
+        public ActionResult<LoaclResponseScan> RecycleService()
+        {
+            var serviceController = new ServiceController("ScanningRemote");
+            try
+            {
+                if (serviceController.Status.Equals(ServiceControllerStatus.Running) ||
+                    serviceController.Status.Equals(ServiceControllerStatus.StartPending))
+                {
+                    serviceController.Stop();
+                }
+
+                serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+
+                serviceController.Start();
+                serviceController.WaitForStatus(ServiceControllerStatus.Running);
+
+                return Ok();
+            }
+            catch
+            {
+                return BadRequest();
+            }
+        }
+
+        private IFingerPrint GetDevice()
+        {
+            IFingerPrint device = new LumidigmScannerHelper();
+            if (device != null && device.DeviceEnabled)
+            {
+                return device;
+            }
+
+            device = new SupremaFingerPrintHelper();
+
+            return device;
+        }
+    }
+}
