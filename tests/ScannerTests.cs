@@ -29,8 +29,6 @@ namespace ScanningRemote.Tests
         public void Dispose()
         {
             _server.Dispose();
-            Environment.SetEnvironmentVariable("LUMIDIGM_SENSOR_IMAGE", null);
-            Environment.SetEnvironmentVariable("SUPREMA_SENSOR_IMAGE", null);
         }
 
         // A thumb on the sensor: dark ridges across a light background; blank is one grey all over.
