@@ -97,6 +97,9 @@ namespace ScanningRemote.Tests
 
             Environment.SetEnvironmentVariable("LUMIDIGM_SENSOR_IMAGE", SensorImage(352, 544, blank: true));
             Post("/Scanner/Left", HttpStatusCode.BadRequest);
+            var error = Assert.Throws<Exception>(() =>
+                new LumidigmScannerHelper().GetImageFromFingerPrintScanner(out _, out _, new Size(512, 512)));
+            Assert.Equal("NFIQ Score is not valid. Please rescan", error.Message);
         }
 
         [Fact]
@@ -111,6 +114,11 @@ namespace ScanningRemote.Tests
             Assert.Equal("SUPREMA-STAND-IN-1", (string)kept["supremaDeviceSerial"]);
             Assert.Equal("STAND_IN", (string)kept["supremaDeviceModel"]);
             Assert.Equal(300 * 400, Convert.FromBase64String((string)kept["leftThumbWsqImage"]).Length);
+
+            var helper = new SupremaFingerPrintHelper();  // one helper scans twice
+            Assert.True(helper.GetImageFromFingerPrintScanner(out _, out _, new Size(512, 512)));
+            Assert.True(helper.GetImageFromFingerPrintScanner(out var wsq, out _, new Size(512, 512)));
+            Assert.Equal(300 * 400, wsq.Length);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -24,7 +25,10 @@ namespace ScanningRemote.Controllers
         [HttpPost("{id}")]
         public ActionResult<LoaclResponseResult> GetScanner()
         {
-            var dude = dictionary[Id];
+            if (!dictionary.TryGetValue(Id, out var dude))
+            {
+                return NotFound();
+            }
 
             return Ok(dude);
         }
@@ -51,6 +55,7 @@ namespace ScanningRemote.Controllers
                 using (MemoryStream mStream = new MemoryStream())
                 {
                     bitmapImage.Save(mStream, ImageFormat.Bmp);
+                    bitmapImage.Dispose();
                     result.ThumbJpegImage = mStream.ToArray();
                 }
 
@@ -92,6 +97,7 @@ namespace ScanningRemote.Controllers
                 using (MemoryStream mStream = new MemoryStream())
                 {
                     bitmapImage.Save(mStream, ImageFormat.Bmp);
+                    bitmapImage.Dispose();
                     result.ThumbJpegImage = mStream.ToArray();
                 }
 
@@ -122,7 +128,9 @@ namespace ScanningRemote.Controllers
                 if (serviceController.Status.Equals(ServiceControllerStatus.Running) ||
                     serviceController.Status.Equals(ServiceControllerStatus.StartPending))
                 {
-                    serviceController.Stop();
+                    // Stopping the service ends this process: a process of its own stops and starts it.
+                    Process.Start("cmd.exe", "/c net stop ScanningRemote & net start ScanningRemote");
+                    return Ok();
                 }
 
                 serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
@@ -135,6 +143,10 @@ namespace ScanningRemote.Controllers
             catch
             {
                 return BadRequest();
+            }
+            finally
+            {
+                serviceController.Dispose();
             }
         }
 

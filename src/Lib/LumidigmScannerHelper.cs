@@ -94,7 +94,7 @@ namespace ScanningRemote.Lib
             {
                 if (InitialiseSensor() != 0)
                 {
-                    Console.WriteLine("Sensor is not initialised");
+                    throw new Exception("Sensor is not initialised");
                 }
 
                 byte[] pImage = new byte[_nWidth * _nHeight];
@@ -142,7 +142,7 @@ namespace ScanningRemote.Lib
 
 
 
-                    rc2 = LumiInOpAPIWrapper.LumiInOpAPIWrapper.LumiWSQEncode(newImage, (uint)desiredSize.Width, (uint)desiredSize.Height, _nBpp, _nDpi, 10, ref pWsq, ref nWsqSize);
+                    rc2 = LumiInOpAPIWrapper.LumiInOpAPIWrapper.LumiWSQEncode(newImage ?? pImage, (uint)desiredSize.Width, (uint)desiredSize.Height, _nBpp, _nDpi, 10, ref pWsq, ref nWsqSize);
                     if (rc2 != 0)
                     {
                         _errorMessage = "ERROR: Encoding Error";
@@ -155,7 +155,7 @@ namespace ScanningRemote.Lib
                     WsqImage = new byte[nWsqSize];
                     Marshal.Copy(pWsq, WsqImage, 0, (int)nWsqSize);
 
-                    jpegImage = SaveAsJpegBytes(desiredSize.Width, desiredSize.Height, newImage);
+                    jpegImage = SaveAsJpegBytes(desiredSize.Width, desiredSize.Height, newImage ?? pImage);
 
                     rc2 = LumiInOpAPIWrapper.LumiInOpAPIWrapper.LumiRelease(pWsq);
                     if (rc2 != 0)
@@ -168,8 +168,7 @@ namespace ScanningRemote.Lib
             }
             finally
             {
-                var ms = new MemoryStream(jpegImage);
-                bitmapImage = new Bitmap(ms);
+                bitmapImage = jpegImage == null ? null : new Bitmap(new MemoryStream(jpegImage));
                 wsqImage = WsqImage;
                 LumiExit();
             }
@@ -214,7 +213,7 @@ namespace ScanningRemote.Lib
             var bytesPerPixel = bitsPerPixel / 8;
             var rows = new List<byte>();
             var padding = desiredWidth - imageWidth;
-            var pad = new byte[(padding / 2) * bytesPerPixel];
+            var pad = new byte[(padding - padding / 2) * bytesPerPixel];
             for (var index = 0; index < pad.Length; index++)
             {
                 pad[index] = 255;
@@ -224,7 +223,7 @@ namespace ScanningRemote.Lib
 
             for (var index = 0; index < imageData.Length; index += rowSize)
             {
-                rows.AddRange(pad);
+                rows.AddRange(pad.Take((padding / 2) * bytesPerPixel));
 
                 rows.AddRange(imageData.Skip(index).Take(rowSize));
 
@@ -260,7 +259,7 @@ namespace ScanningRemote.Lib
 
             rows.AddRange(imageData);
 
-            for (var index = 0; index < padding; index++)
+            for (var index = 0; index < height - padding; index++)
             {
                 rows.AddRange(pad);
             }

@@ -66,6 +66,8 @@ namespace ScanningRemote.Lib
 
         public bool GetImageFromFingerPrintScanner(out byte[] wsqImage, out Bitmap bitmapImage, Size desiredSize)
         {
+            // A capture ends with Uninit; Init again for the next one (ALREADY_INITIALIZED before the first).
+            this.SupremaManager.Init();
             var scanner = this.SupremaManager.Scanners[0];
             var result = scanner.CaptureSingleImage();
             if (result != UFS_STATUS.OK)
