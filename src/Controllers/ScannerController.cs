@@ -25,12 +25,12 @@ namespace ScanningRemote.Controllers
         [HttpPost("{id}")]
         public ActionResult<LoaclResponseResult> GetScanner()
         {
-            if (!dictionary.TryGetValue(Id, out var dude))
+            if (!dictionary.TryGetValue(Id, out var result))
             {
                 return NotFound();
             }
 
-            return Ok(dude);
+            return Ok(result);
         }
 
         [HttpGet("Test")]
