@@ -48,9 +48,9 @@ namespace ScanningRemote.Controllers
                 result.Id = Id;
 
                 byte[] wsqImage;
-                var lumidigmScannerHelper = this.GetDevice();
+                var device = this.GetDevice();
 
-                lumidigmScannerHelper.GetImageFromFingerPrintScanner(out wsqImage, out var bitmapImage, new Size(DesiredWidth, DesiredHeight));
+                device.GetImageFromFingerPrintScanner(out wsqImage, out var bitmapImage, new Size(DesiredWidth, DesiredHeight));
 
                 using (MemoryStream mStream = new MemoryStream())
                 {
@@ -65,9 +65,9 @@ namespace ScanningRemote.Controllers
                 }
 
                 dictionary[result.Id].LeftThumbWsqImage = Convert.ToBase64String(wsqImage);
-                dictionary[result.Id].SupremaDeviceModel = lumidigmScannerHelper.DeviceModel;
-                dictionary[result.Id].SupremaDeviceSerial = lumidigmScannerHelper.DeviceSerial;
-                dictionary[result.Id].SupremaSdkVersion = lumidigmScannerHelper.SdkVersion;
+                dictionary[result.Id].SupremaDeviceModel = device.DeviceModel;
+                dictionary[result.Id].SupremaDeviceSerial = device.DeviceSerial;
+                dictionary[result.Id].SupremaSdkVersion = device.SdkVersion;
 
                 return Ok(result);
             }
@@ -85,14 +85,14 @@ namespace ScanningRemote.Controllers
                 var result = new LoaclResponseScan();
                 result.Id = Id;
                 byte[] wsqImage;
-                var lumidigmScannerHelper = this.GetDevice();
+                var device = this.GetDevice();
 
-                if (!lumidigmScannerHelper.DeviceEnabled)
+                if (!device.DeviceEnabled)
                 {
                     return BadRequest();
                 }
 
-                lumidigmScannerHelper.GetImageFromFingerPrintScanner(out wsqImage, out var bitmapImage, new Size(DesiredWidth, DesiredHeight));
+                device.GetImageFromFingerPrintScanner(out wsqImage, out var bitmapImage, new Size(DesiredWidth, DesiredHeight));
 
                 using (MemoryStream mStream = new MemoryStream())
                 {
@@ -107,9 +107,9 @@ namespace ScanningRemote.Controllers
                 }
 
                 dictionary[result.Id].RightThumbWsqImage = Convert.ToBase64String(wsqImage);
-                dictionary[result.Id].SupremaDeviceModel = lumidigmScannerHelper.DeviceModel;
-                dictionary[result.Id].SupremaDeviceSerial = lumidigmScannerHelper.DeviceSerial;
-                dictionary[result.Id].SupremaSdkVersion = lumidigmScannerHelper.SdkVersion;
+                dictionary[result.Id].SupremaDeviceModel = device.DeviceModel;
+                dictionary[result.Id].SupremaDeviceSerial = device.DeviceSerial;
+                dictionary[result.Id].SupremaSdkVersion = device.SdkVersion;
 
                 return Ok(result);
             }
