@@ -41,7 +41,7 @@ namespace ScanningRemote.Lib
                 LoadLibrary(Path.Combine(location, "LumiCore.dll"));
                 LoadLibrary(Path.Combine(location, "LumiInOpAPI.dll"));
 
-                DeviceEnabled = InitialiseSensor() == 0 ? true : false;
+                DeviceEnabled = InitialiseSensor() == 0;
             }
             catch (Exception ex)
             {
